@@ -77,7 +77,7 @@ namespace ControlRoomFix
 
       RememberOriginalLimits(cityHallPreset);
       // Limits only ever grow: with original 1..1 and 3 eligible addresses the result is 3..3,
-      // while original 2..5 with 3 addresses stays 2..5.
+      // while original 2..5 with 3 addresses becomes 3..5.
       int targetMinimum = System.Math.Max(originalMinimum, eligibleAddresses);
       int targetMaximum = System.Math.Max(originalMaximum, eligibleAddresses);
       cityHallPreset.minimumNumber = targetMinimum;
