@@ -22,7 +22,8 @@ internal static class Game
         "interactables": ["ResidentRoster"],
         "subObjectClasses": [{"name": "DeskTop", "interactables": ["Blueprints", "Mug"]},
                              {"name": "ShelfSpace", "interactables": ["Blueprints"]},
-                             {"name": "FilingDrawer", "interactables": ["ResidentRoster", "CompanyRoster"]}],
+                             {"name": "FilingDrawer", "interactables": ["ResidentRoster", "CompanyRoster"]},
+                             {"name": "ConsoleSlot", "interactables": ["MicroCruncher", "Blueprints", "CompanyRoster", "ResidentRoster"]}],
         "furniture": [
           {"name": "CheapDesk", "classes": ["Desk"], "subObjects": [{"parent": "DeskTop", "preset": "DeskTop"}]},
           {"name": "OfficeDesk", "classes": ["Desk"], "integratedInteractables": ["MicroCruncher"],
@@ -34,6 +35,8 @@ internal static class Game
                           {"parent": "BottomDrawer", "preset": "FilingDrawer"}]},
           {"name": "ShortFilingCabinet", "classes": ["FilingCabinetShort"],
            "subObjects": [{"parent": "TopDrawer", "preset": "FilingDrawer"}, {"parent": "BottomDrawer", "preset": "FilingDrawer"}]},
+          {"name": "Console", "classes": ["Console"],
+           "subObjects": [{"parent": "Left", "preset": "ConsoleSlot"}, {"parent": "Right", "preset": "ConsoleSlot"}]},
           {"name": "Sofa", "classes": ["Sofa"]}]
         """;
 
