@@ -126,16 +126,19 @@ namespace ControlRoomFix
 
                 // Drop the roster folders; keep anything else stored in it.
                 var carried = new List<Interactable>();
+                var rosters = new List<Interactable>();
                 var items = cabinet.spawnedInteractables;
                 for (var j = 0; items != null && j < items.Count; j++)
                 {
                     var it = items[j];
                     if (it == null) continue;
                     // Roster folders are deleted rather than moved, presumably to be regenerated
-                    // for the tall cabinet. Failures during deletion are ignored.
-                    if (isRoster(it)) { try { it.Delete(); } catch { } }
+                    // for the tall cabinet. Failures during deletion are ignored. Deletion waits
+                    // until the list has been read, since a deleted folder leaves the list.
+                    if (isRoster(it)) rosters.Add(it);
                     else carried.Add(it);
                 }
+                foreach (var it in rosters) { try { it.Delete(); } catch { } }
 
                 // Preset, node and angle are captured before deletion, because they are needed
                 // after the furniture is removed.
