@@ -75,7 +75,7 @@ namespace Il2CppSystem.Collections.Generic
         }
     }
 
-    public class HashSet<T> : Il2CppObjectBase
+    public class HashSet<T> : Il2CppObjectBase, SCG.IEnumerable<T>
     {
         private readonly SCG.HashSet<T> items = new();
 
@@ -83,6 +83,8 @@ namespace Il2CppSystem.Collections.Generic
 
         public bool Add(T item) => items.Add(item);
         public Enumerator GetEnumerator() => new(items.GetEnumerator());
+        SCG.IEnumerator<T> SCG.IEnumerable<T>.GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
 
         public class Enumerator
         {

@@ -236,16 +236,9 @@ public static class CityFile
 
     private static Citizen Citizen(int humanID) => CityData.Instance.citizenDirectory.FirstOrDefault(c => c.humanID == humanID);
 
-    private static NewNode Tile(NewRoom room, Vector2 at)
-    {
-        var nodes = room.nodes.GetEnumerator();
-        while (nodes.MoveNext())
-        {
-            if (nodes.Current.nodeCoord.x == at.x && nodes.Current.nodeCoord.y == at.y)
-                return nodes.Current;
-        }
-        throw new InvalidDataException($"Room {room.roomID} has no tile at {at}.");
-    }
+    private static NewNode Tile(NewRoom room, Vector2 at) =>
+        room.nodes.FirstOrDefault(node => node.nodeCoord.x == at.x && node.nodeCoord.y == at.y)
+        ?? throw new InvalidDataException($"Room {room.roomID} has no tile at {at}.");
 
     /// <summary>The preset of that type and name, made when first named; null for no name.</summary>
     private static T Preset<T>(string name) where T : SoCustomComparison, new()

@@ -98,7 +98,7 @@ public class GenerationController
     {
         NewNode tile = null;
         NewNode first = null;
-        foreach (var node in Nodes(room))
+        foreach (var node in room.nodes)
         {
             first ??= node;
             if (!room.individualFurniture.Any(piece => piece.coversNodes.Contains(node)))
@@ -124,13 +124,6 @@ public class GenerationController
             location.clusterList.Add(piece);
         }
         return location;
-    }
-
-    private static System.Collections.Generic.IEnumerable<NewNode> Nodes(NewRoom room)
-    {
-        var nodes = room.nodes.GetEnumerator();
-        while (nodes.MoveNext())
-            yield return nodes.Current;
     }
 }
 
