@@ -317,8 +317,7 @@ internal static class ExistingCityRepair
             {
                 Plugin.LogSource.LogInfo(
                     $"[repair-order-probe] {method.Name} produced integrated interactables.");
-                // An early return leaves Phase set to the successful method's name. It is reset to
-                // "repair" only when every candidate fails.
+                InteractableCreationTrace.Phase = "repair";
                 return;
             }
         }
@@ -354,7 +353,8 @@ internal static class ExistingCityRepair
                 $"[repair-chosen {phase}]   {FurnitureInteractableAudit.Describe(furniture)}");
 
             // This is a warning only and does not block the add. It shows up in the after-add pass
-            // when PreferWorkingDeskPreset is off or found no replacement.
+            // for pieces other than the desk, and for the desk when PreferWorkingDeskPreset is off
+            // or found no replacement.
             if (clusterName == "DeskAgainstWall" &&
                 furniture.furniture != null &&
                 !FurnitureInteractableAudit.PresetDefines(furniture.furniture, "MicroCruncher"))
@@ -387,16 +387,17 @@ internal static class ExistingCityRepair
         for (var i = 0; i < location.clusterList.Count; i++)
         {
             var furniture = location.clusterList[i];
+            // Only the desk piece is swapped; a chair, lamp or other part of the cluster keeps its
+            // preset.
             if (furniture == null || FurnitureInteractableAudit.PresetDefines(
-                    furniture.furniture, "MicroCruncher"))
+                    furniture.furniture, "MicroCruncher") ||
+                ControlRoomScanner.PresetName(furniture.furniture)
+                    .IndexOf("desk", System.StringComparison.OrdinalIgnoreCase) < 0)
                 continue;
 
             var old = furniture.furniture != null
                 ? ControlRoomScanner.PresetName(furniture.furniture)
                 : "<null>";
-            // Every piece in the cluster whose preset lacks a MicroCruncher gets the same
-            // replacement preset, not only the desk piece. A cluster with a desk and a chair ends
-            // up with two replacements.
             furniture.furniture = replacement;
             Plugin.LogSource.LogInfo(
                 $"[repair-prefer] replaced furniture '{old}' with " +

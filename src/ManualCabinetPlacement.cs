@@ -17,9 +17,11 @@ namespace ControlRoomFix
         static FurniturePreset preset;
         /// <summary>
         /// This stays null until Learn runs. After that it is non-null, even if empty, and Learn
-        /// never rebuilds it.
+        /// does not rebuild it until Reset is called for a newly loaded city.
         /// </summary>
         static Dictionary<Vector2, int> angleForWall;
+
+        internal static void Reset() { preset = null; angleForWall = null; }
 
         internal static bool TryPlaceTall(NewRoom room)
         {

@@ -31,6 +31,8 @@ namespace ControlRoomFix
             // At least 1, so the division below never divides by zero when the setting is 0 or
             // negative.
             int residentsPerDrawer = Math.Max(1, Plugin.ResidentsPerDrawer.Value);
+            // Cabinets learned from an earlier city in this session do not describe this one.
+            ManualCabinetPlacement.Reset();
             int buildings = 0;
             int filed = 0;
             int drawersAdded = 0;

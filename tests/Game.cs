@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using ControlRoomFix;
 using HarmonyLib;
@@ -15,7 +14,7 @@ internal static class Game
 {
     internal const string ConfigFile = "BepInEx/config/alnotra.sod.controlroomfix.cfg";
 
-    /// <summary>Presets shared by the test cities: desks, shelf, clock, cabinets and their slots.</summary>
+    /// <summary>Presets shared by the test cities: desks, chair, shelf, clock, cabinets and their slots.</summary>
     private const string Presets = """
         "roomConfigurations": [{"name": "ControlRoom", "roomClass": "ControlRoom", "roomType": "Security"},
                                {"name": "Office", "roomClass": "Office", "roomType": "Office"}],
@@ -37,7 +36,8 @@ internal static class Game
            "subObjects": [{"parent": "TopDrawer", "preset": "FilingDrawer"}, {"parent": "BottomDrawer", "preset": "FilingDrawer"}]},
           {"name": "Console", "classes": ["Console"],
            "subObjects": [{"parent": "Left", "preset": "ConsoleSlot"}, {"parent": "Right", "preset": "ConsoleSlot"}]},
-          {"name": "Sofa", "classes": ["Sofa"]}]
+          {"name": "Sofa", "classes": ["Sofa"]},
+          {"name": "OfficeChair", "classes": ["Chair"]}]
         """;
 
     internal const string Clusters = """
@@ -80,12 +80,6 @@ internal static class Game
         }
 
         new Harmony("tests").UnpatchAll();
-        // A city is learned once a process; each test's city is a new one.
-        foreach (var field in typeof(Plugin).Assembly.GetType("ControlRoomFix.ManualCabinetPlacement")!
-            .GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(field => !field.IsLiteral))
-        {
-            field.SetValue(null, null);
-        }
         return path;
     }
 

@@ -12,10 +12,12 @@ public class RepairTests
     [Fact]
     public void BrokenControlRoomGetsItsFurnitureAndFilledSlots()
     {
-        var log = Game.Run(Game.City("\"buildings\": [" + Game.ControlRoomBuilding(1) + "]"));
+        var deskWithChair = Game.Clusters.Replace("""[{"furnitureClass": "Desk"}]""", """[{"furnitureClass": "Desk"}, {"furnitureClass": "Chair"}]""");
+        var log = Game.Run(Game.City("\"buildings\": [" + Game.ControlRoomBuilding(1) + "]", deskWithChair));
 
-        Assert.Equal(["FilingCabinet", "OfficeDesk", "Shelf", "WallClock"], Game.FurnitureNames(1));
+        Assert.Equal(["FilingCabinet", "OfficeChair", "OfficeDesk", "Shelf", "WallClock"], Game.FurnitureNames(1));
         Assert.Contains("[repair-prefer] replaced furniture 'CheapDesk' with 'OfficeDesk' before AddFurniture.", log);
+        Assert.DoesNotContain("replaced furniture 'OfficeChair'", log);
         Assert.Equal(["MicroCruncher"], Game.Room(1).individualFurniture.Single(p => p.furniture.name == "OfficeDesk")
             .integratedInteractables.Select(i => i.preset.name));
         Assert.Equal(["DeskTop:Blueprints"], Spawned(1, "OfficeDesk"));
