@@ -26,7 +26,7 @@ internal static class ControlRoomScanner
         }
 
         var count = 0;
-        var repaired = 0;
+        var incomplete = 0;
         RoomConfiguration sample = null;
 
         foreach (var pair in CityData.Instance.roomDictionary)
@@ -44,11 +44,11 @@ internal static class ControlRoomScanner
             sample ??= room.preset;
             if (LogRoom(room))
             {
-                repaired++;
+                incomplete++;
             }
         }
 
-        Plugin.LogSource.LogInfo($"Control-room scan complete: {repaired}/{count} rooms lack essential contents.");
+        Plugin.LogSource.LogInfo($"Control-room scan complete: {incomplete}/{count} rooms lack essential contents.");
         // The dump needs both the config switch and at least one control room; with zero rooms the
         // summary reads 0/0 and nothing is dumped.
         if (Plugin.DumpEligiblePresets.Value && sample != null)
@@ -112,8 +112,7 @@ internal static class ControlRoomScanner
         LogScanCompany(room);
         Plugin.LogSource.LogInfo($"  furniture: {JoinNames(furnitureNames)}");
         Plugin.LogSource.LogInfo($"  objects: {JoinNames(objectNames)}");
-        // Returns true when the room lacks either item, so the caller's "repaired" tally is really
-        // a count of incomplete rooms.
+        // Returns true when the room lacks either item, for the caller's tally of incomplete rooms.
         return !(hasMicroCruncher && hasBlueprints);
     }
 
@@ -123,8 +122,7 @@ internal static class ControlRoomScanner
         // Each il2cpp field read is wrapped separately so one failing access still leaves the
         // other values in the log line, with "null" standing in for whatever could not be read.
         try {
-            var roomID = room.roomID;
-            roomIDStr = roomID.ToString();
+            roomIDStr = room.roomID.ToString();
         } catch {
             roomIDStr = "null";
         }
@@ -153,13 +151,13 @@ internal static class ControlRoomScanner
 
         if (company != null) {
             try { companyStr = company.name ?? "null"; } catch { companyStr = "null"; }
-            try { var id = company.companyID; companyIDStr = id.ToString(); } catch { companyIDStr = "null"; }
+            try { companyIDStr = company.companyID.ToString(); } catch { companyIDStr = "null"; }
             Il2CppSystem.Collections.Generic.List<Occupation> roster = null;
             try { roster = company.companyRoster; } catch { roster = null; }
             if (roster != null) {
-                try { var rc = roster.Count; rosterStr = rc.ToString(); } catch { rosterStr = "null"; }
+                try { rosterStr = roster.Count.ToString(); } catch { rosterStr = "null"; }
             }
-            try { var f = company.GetNumberOfFilledJobs(); filledStr = f.ToString(); } catch { filledStr = "null"; }
+            try { filledStr = company.GetNumberOfFilledJobs().ToString(); } catch { filledStr = "null"; }
         }
 
         Plugin.LogSource.LogInfo($"[scan] room={roomIDStr} company={companyStr} id={companyIDStr} posts={rosterStr} filled={filledStr}");
