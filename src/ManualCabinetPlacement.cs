@@ -10,7 +10,7 @@ namespace ControlRoomFix
     // Place() goes through the game's AddFurnitureCustom path.
     internal static class ManualCabinetPlacement
     {
-        const string Furniture = "FilingCabinet";
+        const string TallCabinet = "FilingCabinet";
 
         // Learned from cabinets the game already generated: the preset, and for each wall side the
         // angle used most often.
@@ -33,10 +33,10 @@ namespace ControlRoomFix
             // A wall-mounted item blocks only the wall side whose learned angle matches its own.
             // Tiles under other furniture are blocked on every side.
             var coveredPairs = new HashSet<(long, Vector2)>();
-            var rooms = room.individualFurniture;
-            for (var i = 0; rooms != null && i < rooms.Count; i++)
+            var furniture = room.individualFurniture;
+            for (var i = 0; furniture != null && i < furniture.Count; i++)
             {
-                var f = rooms[i];
+                var f = furniture[i];
                 var name = f?.furniture?.name ?? "";
                 // Static and leaning-point entries take up no space that a cabinet needs.
                 if (f == null || name.StartsWith("Static") || name.StartsWith("LeaningPoint")) continue;
@@ -73,12 +73,12 @@ namespace ControlRoomFix
                 var others = node.accessToOtherNodes;
                 if (others != null)
                 {
-                    var it2 = others.GetEnumerator();
-                    while (it2.MoveNext())
+                    var otherIter = others.GetEnumerator();
+                    while (otherIter.MoveNext())
                     {
-                        if (it2.Current.Value?.door == null) continue;
+                        if (otherIter.Current.Value?.door == null) continue;
                         blocked.Add(node.Pointer.ToInt64());
-                        if (it2.Current.Key != null) blocked.Add(it2.Current.Key.Pointer.ToInt64());
+                        if (otherIter.Current.Key != null) blocked.Add(otherIter.Current.Key.Pointer.ToInt64());
                     }
                 }
             }
@@ -119,10 +119,10 @@ namespace ControlRoomFix
         {
             if (room?.individualFurniture == null || !Learn()) return false;
 
-            var rooms = room.individualFurniture;
-            for (var i = 0; i < rooms.Count; i++)
+            var furniture = room.individualFurniture;
+            for (var i = 0; i < furniture.Count; i++)
             {
-                var cabinet = rooms[i];
+                var cabinet = furniture[i];
                 if (cabinet?.furniture?.name != "ShortFilingCabinet") continue;
                 if (cabinet.anchorNode == null || cabinet.cluster == null) continue;
 
@@ -144,7 +144,7 @@ namespace ControlRoomFix
 
                 // Preset, node and angle are captured before deletion, because they are needed
                 // after the furniture is removed.
-                var short_ = cabinet.furniture;
+                var shortPreset = cabinet.furniture;
                 var node = cabinet.anchorNode;
                 var angle = cabinet.angle;
                 Plugin.LogSource.LogInfo($"[manual] room {room.roomID}: swapping short cabinet {cabinet.id} for a tall one at {node.nodeCoord}");
@@ -159,12 +159,12 @@ namespace ControlRoomFix
                     Plugin.LogSource.LogWarning($"[manual] room {room.roomID}: tall cabinet did not fit, putting the short one back");
                     // If the restore also fails, placed stays null, and CarryOver then sets every
                     // item on the floor.
-                    placed = Place(room, node, angle, Vector2.zero, short_);
+                    placed = Place(room, node, angle, Vector2.zero, shortPreset);
                 }
 
                 CarryOver(room, carried, placed, node);
                 // This stays false when the short cabinet was put back.
-                return placed?.furniture?.name == Furniture;
+                return placed?.furniture?.name == TallCabinet;
             }
             return false;
         }
@@ -262,7 +262,7 @@ namespace ControlRoomFix
                 for (var i = 0; furniture != null && i < furniture.Count; i++)
                 {
                     var f = furniture[i];
-                    if (f?.furniture == null || f.furniture.name != Furniture || f.userPlaced) continue;
+                    if (f?.furniture == null || f.furniture.name != TallCabinet || f.userPlaced) continue;
                     if (f.anchorNode?.wallDict == null) continue;
                     // The preset comes from the first matching cabinet even when its tile has
                     // several walls. Angles are learned only from single-wall tiles, since only
