@@ -398,14 +398,14 @@ namespace ControlRoomFix
             }
 
             var mine = new List<Interactable>();
-            var pendingTall = new List<Interactable>();   // rosters outside filing cabinets
+            var outsideCabinets = new List<Interactable>();
             foreach (Interactable it in drawers)
             {
                 // Desk and other non-cabinet rosters never enter the result; they are deleted
                 // after the cabinets are filled.
                 if (TierOf(it) >= 2)
                 {
-                    pendingTall.Add(it);
+                    outsideCabinets.Add(it);
                 }
             }
             // Tall cabinets are filled before short ones, and mine keeps growing across both
@@ -454,7 +454,7 @@ namespace ControlRoomFix
             }
 
             // Rosters outside filing cabinets are removed.
-            foreach (Interactable it in pendingTall)
+            foreach (Interactable it in outsideCabinets)
             {
                 try
                 {

@@ -57,7 +57,7 @@ internal static class SpawnedLayerFill
         var occupied = new HashSet<int>();
 
         // Counts successful spawns only; the summary line is written only when it is above zero.
-        var humanPass = 0;
+        var created = 0;
         // Names are placed in array order, so an earlier name gets first pick of shared slots.
         // With two slots both allowing all four names, the first two names take slots 0 and 1 and
         // the last two stack onto slot 0.
@@ -121,26 +121,26 @@ internal static class SpawnedLayerFill
                 reason = "stacked-slot";
             }
 
-            FurniturePreset.SubObject slot2 = null;
+            FurniturePreset.SubObject chosenSlot = null;
             if (preset == null)
             {
                 continue;
             }
 
-            try { slot2 = slots[index]; } catch { continue; }
-            if (slot2 != null && Create(location, slot2, preset, roomID, furnitureName, index, reason))
+            try { chosenSlot = slots[index]; } catch { continue; }
+            if (chosenSlot != null && Create(location, chosenSlot, preset, roomID, furnitureName, index, reason))
             {
-                humanPass++;
+                created++;
                 // A slot is marked filled only after a successful spawn, so a failed or null spawn
                 // leaves it free for the next name.
                 occupied.Add(index);
             }
         }
 
-        if (humanPass > 0)
+        if (created > 0)
         {
             Plugin.LogSource.LogInfo(
-                $"[fill] room={roomID} furniture='{furnitureName}' slots={slots.Count} created={humanPass}");
+                $"[fill] room={roomID} furniture='{furnitureName}' slots={slots.Count} created={created}");
         }
     }
 
