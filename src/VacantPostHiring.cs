@@ -15,19 +15,13 @@ namespace ControlRoomFix
     {
         internal static void Run()
         {
-            int controlRooms;
-            int addressNull;
-            int companyNull;
-            List<Company> companies = CollectCompanies(out controlRooms, out addressNull,
-                out companyNull);
+            List<Company> companies = CollectCompanies(out int controlRooms, out int addressNull,
+                out int companyNull);
 
             // These stay "null" when the controller, murderer or victim is missing, so the summary
             // log always has a value for each.
-            string murdererId;
-            string victimId;
-            int previousCount;
-            HashSet<int> excluded = CollectExcludedHumanIds(out murdererId, out victimId,
-                out previousCount);
+            HashSet<int> excluded = CollectExcludedHumanIds(out string murdererId, out string victimId,
+                out int previousCount);
 
             // Built after the exclusion set so the killers and the victim never enter the pool,
             // and built once for all companies: each hire removes its citizen, so nobody is hired
@@ -334,8 +328,7 @@ namespace ControlRoomFix
                     LogThrew(ex);
                     continue;
                 }
-                string ignored;
-                TryExclude(entry, excluded, out ignored);
+                TryExclude(entry, excluded, out _);
             }
             return excluded;
         }
