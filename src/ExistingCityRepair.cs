@@ -395,9 +395,7 @@ internal static class ExistingCityRepair
                     .IndexOf("desk", System.StringComparison.OrdinalIgnoreCase) < 0)
                 continue;
 
-            var old = furniture.furniture != null
-                ? ControlRoomScanner.PresetName(furniture.furniture)
-                : "<null>";
+            var old = ControlRoomScanner.PresetName(furniture.furniture);
             furniture.furniture = replacement;
             Plugin.LogSource.LogInfo(
                 $"[repair-prefer] replaced furniture '{old}' with " +
